@@ -1,0 +1,11 @@
+using System;
+
+namespace FabStationExportDomain.Exceptions
+{
+    public class FabStationExportBadRequestException : Exception
+    {
+        public FabStationExportBadRequestException(string message) : base(message)
+        {
+        }
+    }
+}

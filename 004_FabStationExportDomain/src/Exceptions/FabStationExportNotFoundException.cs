@@ -1,0 +1,11 @@
+using System;
+
+namespace FabStationExportDomain.Exceptions
+{
+    public class FabStationExportNotFoundException : Exception
+    {
+        public FabStationExportNotFoundException(string message) : base(message)
+        {
+        }
+    }
+}
