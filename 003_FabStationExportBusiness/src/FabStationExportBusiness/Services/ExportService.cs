@@ -63,6 +63,8 @@ namespace FabStationExportBusiness.Services
                 Tekla.Structures.Geometry3d.Vector X = _fabStationExportRepository.GetNormalAxisX(partCS);
                 Tekla.Structures.Geometry3d.Vector Y = _fabStationExportRepository.GetNormalAxisY(partCS);
                 Tekla.Structures.Geometry3d.Vector Z = _fabStationExportRepository.GetCross(X, Y);
+                assemblyOrientation.MainPartGuid = TeklaPart.Identifier.GUID;
+                assemblyOrientation.AssemblyGuid = TeklaPart.GetAssembly().Identifier.GUID;
 
                 assemblyOrientation.MainIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(assemblyOrientation.MainPartGuid).value.ToString();
 
@@ -280,7 +282,7 @@ namespace FabStationExportBusiness.Services
                                             AssemblyOrientationProject.AssemblyOrientations.Add(GetAssemblyOrientation(assemblyPart));
                                         }
 
-                                        GuidsInDrawingDataExport = _fabStationExportRepository.AddGuidsToDrawingData(assemblyPart);
+                                        GuidsInDrawingDataExport.AddRange(_fabStationExportRepository.AddGuidsToDrawingData(assemblyPart));
 
                                     }
 
@@ -337,6 +339,12 @@ namespace FabStationExportBusiness.Services
 
                                     }
 
+
+                                    if (projectKssCreated)
+                                    {
+                                        try { File.WriteAllText(Path.Combine(PackageFolder, "AssemblyOrientation.json"), Newtonsoft.Json.JsonConvert.SerializeObject(AssemblyOrientationProject)); }
+                                        catch { OutputLog.Add("Assembly Orientation JSON Data Was Not Written Out Correctly."); }
+                                    }
 
                                     if (projectKssCreated && (!isExportOnlyKISSFile))
                                     {
@@ -620,7 +628,7 @@ System.Windows.Forms.MessageBoxIcon.Question);
 
                                             if (assemblyPart != null)
                                             {
-                                                GuidsInDrawingDataSelected = _fabStationExportRepository.AddGuidsToDrawingData(assemblyPart);
+                                                GuidsInDrawingDataSelected.AddRange(_fabStationExportRepository.AddGuidsToDrawingData(assemblyPart));
                                                 combinedSelection.Add(assemblyPart);
 
                                             }
@@ -645,7 +653,7 @@ System.Windows.Forms.MessageBoxIcon.Question);
                                             {
                                                 extraDrawingChecked = false;
 
-                                                combinedSelection = _fabStationExportRepository.AddKeepSelection(assemblyGuid);
+                                                combinedSelection.AddRange(_fabStationExportRepository.AddKeepSelection(assemblyGuid));
 
                                             }
                                         }
@@ -1286,7 +1294,10 @@ System.Windows.Forms.MessageBoxIcon.Question);
             {
                 try
                 {
-                    Process.Start(FabStationFolder);
+                    if (Environment.OSVersion.Platform == PlatformID.Unix) // Mono opens no folder itself: the desktop's opener does
+                        Process.Start("xdg-open", "\"" + FabStationFolder + "\"");
+                    else
+                        Process.Start(FabStationFolder);
                 }
                 catch (Exception exp)
                 {
