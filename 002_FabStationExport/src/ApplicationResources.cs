@@ -31,7 +31,7 @@ namespace FabStationExport
   <ExportOnlyKISSFile>true</ExportOnlyKISSFile>
   <PrintPdf>true</PrintPdf>
   <SelectReferenceObjects>false</SelectReferenceObjects>
-  <PrintAll>false</PrintAll>
+  <PrintAll>true</PrintAll>
   <Imperial>false</Imperial>
 </FabStationExportSettings>
 ";
