@@ -58,6 +58,26 @@ namespace FabStation.Tests
         }
 
         [Fact]
+        public void Step02_AddsPartsOfStep01ThatAreNoLongerSelected()
+        {
+            using (var model = new ModelFolder())
+            {
+                var exportService = model.CreateExportService("Job 5");
+                Assert.True(exportService.ExportForFabricationData(out _, "", "", "", true));
+                var data = Path.Combine(model.Folder, "model.txt");
+                File.WriteAllText(data, File.ReadAllText(data).Replace("S355J2;0,0,0;1,0,0;0,1,0;1;1", "S355J2;0,0,0;1,0,0;0,1,0;1;0"));
+                Assert.False(exportService.ExportIFCAndKSS(out var errors, false, true, true, "", true, false));
+                Assert.Contains(errors, e => e.StartsWith("WARNING: Some components selected in the document manager were not included"));
+                using (var zip = OpenZip(model, "Job 5"))
+                {
+                    var ifc = Read(zip, "Project Model.ifc");
+                    Assert.Contains("'B1'", ifc);
+                    Assert.Contains("'P1'", ifc);
+                }
+            }
+        }
+
+        [Fact]
         public void BothSteps_RefuseAnEmptyZipFileName()
         {
             using (var model = new ModelFolder())
