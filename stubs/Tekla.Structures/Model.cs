@@ -103,8 +103,8 @@ namespace Tekla.Structures.Model
 
     public class ComponentInput
     {
-        internal readonly List<Point> Positions = new List<Point>();
-        public bool AddOneInputPosition(Point point) { Positions.Add(point); return true; }
+        /// <summary>The ExportIFC component places nothing, so its position is not kept.</summary>
+        public bool AddOneInputPosition(Point point) => true;
     }
 
     /// <summary>A plug-in component; "ExportIFC" writes an IFC file of the selected parts to its OutputFile.</summary>
@@ -132,7 +132,7 @@ namespace Tekla.Structures.Model
         public bool Insert()
         {
             var data = ModelData.Current;
-            var parts = data.Parts.Where(p => data.Selected.Contains(p.Identifier.GUID)).ToList();
+            var parts = data.SelectedParts;
             if (Name != "ExportIFC" || parts.Count == 0 || !attributes.TryGetValue("OutputFile", out var output)) return false;
             var path = Path.Combine(data.Folder, output.Replace('\\', '/'));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -148,8 +148,7 @@ namespace Tekla.Structures.Model.UI
     {
         public ModelObjectEnumerator GetSelectedObjects()
         {
-            var data = ModelData.Current;
-            return new ModelObjectEnumerator(data.Parts.Where(p => data.Selected.Contains(p.Identifier.GUID)));
+            return new ModelObjectEnumerator(ModelData.Current.SelectedParts);
         }
 
         /// <summary>Makes the given objects the selection.</summary>
@@ -183,7 +182,7 @@ namespace Tekla.Structures.Model.Operations
         public static bool CreateMISFileFromSelected(MISExportTypeEnum type, string fileName)
         {
             var data = ModelData.Current;
-            var parts = data.Parts.Where(p => data.Selected.Contains(p.Identifier.GUID)).ToList();
+            var parts = data.SelectedParts;
             if (parts.Count == 0 || parts.Any(p => !p.Numbered)) return false;
             var lines = new List<string> { "H," + data.ProjectNumber + "," + data.ProjectName };
             foreach (var assembly in parts.GroupBy(p => p.AssemblyGuid))

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Tekla.Structures.Geometry3d;
 
 namespace Tekla.Structures
@@ -31,6 +32,8 @@ namespace Tekla.Structures
         public readonly List<Drawing.Drawing> Drawings = new List<Drawing.Drawing>();
         public readonly HashSet<Drawing.Drawing> SelectedDrawings = new HashSet<Drawing.Drawing>();
         public Drawing.Drawing ActiveDrawing;
+
+        public List<Model.Part> SelectedParts => Parts.Where(p => Selected.Contains(p.Identifier.GUID)).ToList();
 
         public static string ModelFolder
         {
