@@ -30,7 +30,7 @@ namespace FabStation.Tests
                     var orientation = Read(zip, "AssemblyOrientation.json");
                     Assert.Contains("\"MainIFCGuid\":\"0$9GJWJuaHqveC0mNeB3C1\"", orientation);
                     Assert.Contains("\"OriginPoint\":{\"X\":1000.0,\"Y\":2000.0,\"Z\":0.0}", orientation);
-                    Assert.Equal(new[] { "PDF Assemblies/B1.pdf", "PDF Parts/P1.pdf" },
+                    Assert.Equal(new[] { "PDF Assemblies/B1.pdf", "PDF Assemblies/MULTI.pdf", "PDF Parts/P1.pdf" },
                         zip.Entries.Where(e => e.FullName.EndsWith(".pdf")).Select(e => e.FullName).OrderBy(n => n));
                 }
                 Assert.False(Directory.Exists(Path.Combine(model.Folder, "FabStation", "Job 1")));

@@ -16,7 +16,7 @@ namespace FabStation.Tests
         public const string Assembly = "9a1c3e2b-0000-4000-8000-000000000001";
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "fabstation-" + Guid.NewGuid().ToString("N"));
 
-        /// <summary>Two parts of one assembly (B1 main, with a rotated coordinate system) and an assembly and a part drawing.</summary>
+        /// <summary>Two parts of one assembly (B1 main, with a rotated coordinate system) and an assembly, a part and a multi drawing.</summary>
         public ModelFolder(string selected = "1", string numbered = "1")
         {
             Directory.CreateDirectory(Folder);
@@ -27,6 +27,7 @@ namespace FabStation.Tests
                 $"part;3f2504e0-4f89-11d3-9a0c-0305e82c3302;{Assembly};0;P1;PL10*200;S355J2;0,0,0;1,0,0;0,1,0;1;{selected}",
                 "drawing;A;[B1];BEAM;1",
                 "drawing;W;[P1];PLATE;1",
+                "drawing;M;M1;MULTI;1",
             });
             Environment.SetEnvironmentVariable("TEKLA_MODEL", Folder);
         }

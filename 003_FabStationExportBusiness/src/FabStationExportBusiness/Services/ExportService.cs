@@ -929,8 +929,6 @@ System.Windows.Forms.MessageBoxIcon.Question);
                             }
                             else if (dType == typeof(MultiDrawing) && ExportMultiDrawings)
                             {
-                                string TempPDFName = _fabStationExportRepository.GetDrawingPlot().GetPlotFileName(true);
-
                                 PDFFolder = mulDrawingsDir;
                                 PDFName1 = multiDrawingNaming;
                                 PDFName = DrawingMark(drawing, PDFName1);
