@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using System.Reflection.Emit;
 using Brimeto.Remoting.Channels;
-using Brimeto.Remoting.Channels.Messages;
+using static Brimeto.Remoting.Channels.Messages;
 using Brimeto.Remoting.Proxies;
 
 namespace Brimeto.Remoting

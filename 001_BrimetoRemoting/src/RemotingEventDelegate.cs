@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using Brimeto.Remoting.Channels;
-using Brimeto.Remoting.Channels.Messages;
+using static Brimeto.Remoting.Channels.Messages;
 
 namespace Brimeto.Remoting
 {

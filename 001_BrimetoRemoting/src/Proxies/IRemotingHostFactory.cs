@@ -1,0 +1,7 @@
+namespace Brimeto.Remoting.Proxies
+{
+	public interface IRemotingHostFactory
+	{
+		IRemotingHost CreateProxy(RemotingHostSetup setup);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Brimeto.Remoting.Proxies
+{
+	public interface IRemotingProxyFactory
+	{
+		object CreateProxy(RemotingProxySetup setup);
+	}
+}

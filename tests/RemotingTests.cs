@@ -1,0 +1,128 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Brimeto.Remoting;
+using Brimeto.Remoting.IO;
+using Xunit;
+using static Brimeto.Remoting.Channels.Messages;
+
+namespace FabStation.Tests
+{
+    // Both ends of a pipe run in this process: under Mono the pipe's named objects do not cross processes.
+    public class RemotingTests
+    {
+        private static string NewName() => "fabstation-test-" + Guid.NewGuid().ToString("N");
+
+        [Fact]
+        public void Pipe_CarriesManyBlocksBothWaysInOrder_AndServesASecondSessionAfterReset()
+        {
+            var name = NewName();
+            var request = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
+            var expectedReply = Enumerable.Reverse(request).ToArray();
+
+            // 4 blocks of 64 bytes a way: 1000 bytes go round each ring several times.
+            using (PipeServer.Start(name, 64, 4, pipe =>
+            {
+                var received = new byte[request.Length];
+                pipe.ReadFully(received);
+                pipe.Write(Enumerable.Reverse(received).ToArray());
+                pipe.Flush();
+            }))
+            using (var client = PipeClient.Connect(name))
+            {
+                for (var session = 0; session < 2; session++)
+                {
+                    if (session == 1)
+                    {
+                        client.Reset();
+                        Assert.True(client.TryReconnect(5000));
+                    }
+
+                    client.PipeStream.Write(request);
+                    client.PipeStream.Flush();
+                    var reply = new byte[request.Length];
+                    client.PipeStream.ReadFully(reply);
+                    Assert.Equal(expectedReply, reply);
+                }
+            }
+        }
+
+        [Fact]
+        public void Pipe_ConnectingToANameNoServerHas_Fails()
+        {
+            Assert.Throws<RemotingIOException>(() => PipeClient.Connect(NewName()));
+        }
+
+        // Runs server on the pipe server's thread and client on this one, over one connection.
+        private static void Converse(Action<IRemoteConnection> server, Action<IRemoteConnection> client)
+        {
+            var name = NewName();
+            var served = new TaskCompletionSource<Exception>();
+            using (PipeServer.Start(name, 64, 4, pipe =>
+            {
+                try
+                {
+                    server(new RemoteConnection(pipe));
+                    served.SetResult(null);
+                }
+                catch (Exception exception)
+                {
+                    served.SetResult(exception);
+                }
+            }))
+            using (var pipeClient = PipeClient.Connect(name))
+            {
+                client(new RemoteConnection(pipeClient.PipeStream));
+                Assert.True(served.Task.Wait(10000));
+                Assert.Null(served.Task.Result);
+            }
+        }
+
+        [Fact]
+        public void Messages_InvokeMemberRequestReadsBackEqual_AndAFailedReplyThrowsTargetInvocationException()
+        {
+            var target = RemoteObjectId.Create();
+            var args = new object[] { 42, "Lot M", null, new[] { 1.5, -2.25, 1e300 } };
+            RemoteObjectId readTarget = default;
+            int readToken = 0;
+            object[] readArgs = null;
+
+            Converse(
+                server: c =>
+                {
+                    InvokeMemberRequest.DeserializeHeader(c, out readTarget, out readToken, out _);
+                    c.DeserializeObject(out readArgs);
+                    InvokeMemberResponse.SerializeHeader(c, readToken, new InvalidOperationException("remote failure"));
+                    c.Flush();
+                },
+                client: c =>
+                {
+                    InvokeMemberRequest.SerializeHeader(c, target, 5, null);
+                    c.SerializeObject(args);
+                    c.Flush();
+                    var exception = Assert.Throws<TargetInvocationException>(() => InvokeMemberResponse.DeserializeHeader(c, out _));
+                    Assert.IsType<InvalidOperationException>(exception.InnerException);
+                    Assert.Equal("remote failure", exception.InnerException.Message);
+                });
+
+            Assert.Equal(target, readTarget);
+            Assert.Equal(5, readToken);
+            Assert.Equal(args, readArgs);
+        }
+
+        [Fact]
+        public void Messages_AVersionOtherThanZero_IsRefused()
+        {
+            Converse(
+                server: c => Assert.Equal("Unsupported version 1; expected 0",
+                    Assert.Throws<RemotingException>(() => DecrementRefCountCommand.Deserialize(c, out _)).Message),
+                client: c =>
+                {
+                    c.SerializeControlData((byte)1);
+                    c.SerializeControlData(RemoteObjectId.Create());
+                    c.Flush();
+                });
+        }
+    }
+}
