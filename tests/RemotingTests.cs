@@ -3,7 +3,10 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Brimeto.Remoting;
+using Brimeto.Remoting.Channels;
 using Brimeto.Remoting.IO;
+using Brimeto.Remoting.Proxies;
+using RemotingExample;
 using Xunit;
 using static Brimeto.Remoting.Channels.Messages;
 
@@ -123,6 +126,75 @@ namespace FabStation.Tests
                     c.SerializeControlData(RemoteObjectId.Create());
                     c.Flush();
                 });
+        }
+
+        // The example's word counter, served and called over one channel of one endpoint.
+        private static void OverChannel(Action<RemotingCore, ClientChannel> use)
+        {
+            using (var core = new RemotingCore(NewName()))
+            {
+                core.RegisterService<IWordCounter>(() => new WordCounter());
+                using (var channel = core.Connect(core.ChannelName))
+                {
+                    use(core, channel);
+                }
+            }
+        }
+
+        [Fact]
+        public void Channel_CreatesAnInstance_WhoseMemberRunsRemotely_AndItsExceptionComesBack()
+        {
+            OverChannel((core, channel) =>
+            {
+                var counter = channel.CreateInstance<IWordCounter>();
+                Assert.Equal(3, counter.CountWords("one  two three"));
+                var exception = Assert.Throws<TargetInvocationException>(() => counter.CountWords(null));
+                Assert.IsType<NullReferenceException>(exception.InnerException);
+                Assert.Equal(2, counter.CountWords("still served"));
+            });
+        }
+
+        [Fact]
+        public void Channel_CreatesAnInstanceByName_FromTheNamedFactory()
+        {
+            OverChannel((core, channel) =>
+            {
+                core.RegisterFactory<IWordCounter>("counter", () => new WordCounter());
+                Assert.Equal(2, channel.CreateInstanceByName<IWordCounter>("counter").CountWords("named factory"));
+                Assert.Throws<TargetInvocationException>(() => channel.CreateInstanceByName<IWordCounter>("unknown"));
+            });
+        }
+
+        [Fact]
+        public void Channel_DecrementRefCountToZero_ReleasesTheObject()
+        {
+            OverChannel((core, channel) =>
+            {
+                var counter = channel.CreateInstance<IWordCounter>();
+                var objectId = ((RemotingProxy)counter).ObjectId;
+                channel.IncrementRefCount(objectId);
+                channel.DecrementRefCount(objectId);
+                Assert.Equal(1, counter.CountWords("alive"));
+                channel.DecrementRefCount(objectId);
+                var exception = Assert.Throws<TargetInvocationException>(() => counter.CountWords("released"));
+                Assert.Contains("has been released", exception.InnerException.Message);
+            });
+        }
+
+        [Fact]
+        public void Channel_ReservedServerOutlivesItsDispose_UntilReleased()
+        {
+            var core = new RemotingCore(NewName());
+            core.RegisterService<IWordCounter>(() => new WordCounter());
+            using (var channel = core.Connect(core.ChannelName))
+            {
+                Assert.Equal(core.ChannelName, channel.ReserveChannel());
+                core.Dispose();
+                Assert.Equal(2, channel.CreateInstance<IWordCounter>().CountWords("still up"));
+                channel.ReleaseChannel();
+            }
+
+            Assert.Throws<RemotingIOException>(() => core.Connect(core.ChannelName));
         }
     }
 }
