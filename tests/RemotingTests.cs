@@ -194,7 +194,14 @@ namespace FabStation.Tests
                 channel.ReleaseChannel();
             }
 
-            Assert.Throws<RemotingIOException>(() => core.Connect(core.ChannelName));
+            // The server end stops on its own once released.
+            var deadline = DateTime.UtcNow.AddSeconds(15);
+            while (PipeClient.Exists(core.ChannelName) && DateTime.UtcNow < deadline)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
+
+            Assert.False(PipeClient.Exists(core.ChannelName));
         }
     }
 }

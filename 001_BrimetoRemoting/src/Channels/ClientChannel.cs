@@ -96,7 +96,7 @@ namespace Brimeto.Remoting.Channels
 					throw new RemotingTimeoutException($"The remoting channel '{LocalChannelName}' did not answer in time.");
 				}
 
-				var c = new RemoteConnection(_pipeClient.PipeStream, new CommandEnd(this));
+				var c = new RemoteConnection(_pipeClient.PipeStream, new CommandEnd(this, commandType != CommandType.ReleaseChannel));
 				c.SerializeControlData(commandType);
 
 				return c;
@@ -122,12 +122,15 @@ namespace Brimeto.Remoting.Channels
 		private object GetProxy(Type interfaceType, RemoteObjectId objectId) =>
 			Core.GetOrCreateRemotingProxy(objectId, () => Core.RemotingFactoryService.CreateProxy(interfaceType, this, objectId));
 
-		private void EndCommand()
+		/// <summary>
+		/// After a release the server end may stop, so the pipe is readied only when another command comes.
+		/// </summary>
+		private void EndCommand(bool reconnect)
 		{
 			try
 			{
 				_pipeClient.Reset();
-				_isConnected = _pipeClient.TryReconnect(ReconnectTimeoutInMilliseconds);
+				_isConnected = reconnect && _pipeClient.TryReconnect(ReconnectTimeoutInMilliseconds);
 			}
 			catch (RemotingException)
 			{
@@ -142,11 +145,16 @@ namespace Brimeto.Remoting.Channels
 
 		private sealed class CommandEnd : IDisposable
 		{
+			private readonly bool _reconnect;
 			private ClientChannel _channel;
 
-			public CommandEnd(ClientChannel channel) => _channel = channel;
+			public CommandEnd(ClientChannel channel, bool reconnect)
+			{
+				_channel = channel;
+				_reconnect = reconnect;
+			}
 
-			public void Dispose() => Interlocked.Exchange(ref _channel, null)?.EndCommand();
+			public void Dispose() => Interlocked.Exchange(ref _channel, null)?.EndCommand(_reconnect);
 		}
 	}
 }
