@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -128,15 +129,16 @@ namespace FabStation.Tests
                 });
         }
 
-        // The example's word counter, served and called over one channel of one endpoint.
+        // The example's word counter on a server endpoint, called from a client endpoint as the example does.
         private static void OverChannel(Action<RemotingCore, ClientChannel> use)
         {
-            using (var core = new RemotingCore(NewName()))
+            using (var server = new RemotingCore(NewName()))
+            using (var client = new RemotingCore(NewName()))
             {
-                core.RegisterService<IWordCounter>(() => new WordCounter());
-                using (var channel = core.Connect(core.ChannelName))
+                server.RegisterService<IWordCounter>(() => new WordCounter());
+                using (var channel = client.Connect(server.ChannelName))
                 {
-                    use(core, channel);
+                    use(server, channel);
                 }
             }
         }
@@ -202,6 +204,61 @@ namespace FabStation.Tests
             }
 
             Assert.False(PipeClient.Exists(core.ChannelName));
+        }
+
+        [Fact]
+        public void Callback_GetsTheRemoteValues_AndItsOutParameterAndResultReachTheRemoteCaller()
+        {
+            OverChannel((server, channel) =>
+            {
+                var received = new List<string>();
+                var notes = channel.CreateInstance<IWordCounter>().VisitWords("alpha beta gamma", (int number, string word, out string note) =>
+                {
+                    received.Add(number + " " + word);
+                    note = word.ToUpperInvariant();
+                    return number < 2;
+                });
+                Assert.Equal(new[] { "1 alpha", "2 beta" }, received);
+                Assert.Equal("ALPHA", notes);
+            });
+        }
+
+        [Fact]
+        public void Callback_ItsExceptionReachesTheRemoteCaller()
+        {
+            OverChannel((server, channel) =>
+            {
+                Exception exception = Assert.Throws<TargetInvocationException>(() => channel.CreateInstance<IWordCounter>()
+                    .VisitWords("word", (int number, string word, out string note) => throw new InvalidOperationException("callback failed")));
+                while (exception is TargetInvocationException)
+                {
+                    exception = exception.InnerException;
+                }
+
+                Assert.Equal("callback failed", Assert.IsType<InvalidOperationException>(exception).Message);
+            });
+        }
+
+        [Fact]
+        public void EventDelegate_InvokesTheRemoteMemberWithBothArguments_AndACopyIsEqual()
+        {
+            OverChannel((server, channel) =>
+            {
+                var counter = (RemotingProxy)channel.CreateInstance<IWordCounter>();
+                var received = new List<string>();
+                var visitWords = new RemotingEventDelegate(channel, counter.ObjectId, 2); // the host's VisitWords token
+                visitWords.Invoke("one two", (WordVisitor)((int number, string word, out string note) =>
+                {
+                    received.Add(word);
+                    note = "";
+                    return true;
+                }));
+                Assert.Equal(new[] { "one", "two" }, received);
+
+                var copy = new RemotingEventDelegate(visitWords);
+                Assert.True(copy == visitWords);
+                Assert.Equal(visitWords.GetHashCode(), copy.GetHashCode());
+            });
         }
     }
 }

@@ -7,12 +7,20 @@ namespace Tekla.Technology.Serialization.IO
 {
     public interface IBinaryReader
     {
+        byte ReadByte();
+
         byte[] ReadBytes(int count);
+
+        string ReadString();
     }
 
     public interface IBinaryWriter
     {
+        void Write(byte value);
+
         void Write(byte[] buffer);
+
+        void Write(string value);
     }
 
     /// <summary>Reads exactly the bytes asked for, so data that follows on the stream stays unread.</summary>

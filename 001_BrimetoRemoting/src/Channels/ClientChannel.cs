@@ -5,6 +5,7 @@
 using System;
 using System.Threading;
 using Brimeto.Remoting.IO;
+using Tekla.Technology.Serialization;
 using static Brimeto.Remoting.Channels.Messages;
 
 namespace Brimeto.Remoting.Channels
@@ -17,9 +18,10 @@ namespace Brimeto.Remoting.Channels
 		private readonly PipeClient _pipeClient;
 		private bool _isConnected = true;
 
-		internal ClientChannel(IRemotingCore core, string channelName)
+		internal ClientChannel(IRemotingCore core, string channelName, IMarshalByRefObjectFormatter formatter)
 		{
 			Core = core;
+			Formatter = formatter;
 			LocalChannelName = channelName;
 			_pipeClient = PipeClient.Connect(channelName);
 		}
@@ -32,6 +34,8 @@ namespace Brimeto.Remoting.Channels
 		public string RemoteChannelName { get; private set; }
 
 		private IRemotingCore Core { get; }
+
+		private IMarshalByRefObjectFormatter Formatter { get; }
 
 		public void Dispose() => _pipeClient.Dispose();
 
@@ -96,7 +100,7 @@ namespace Brimeto.Remoting.Channels
 					throw new RemotingTimeoutException($"The remoting channel '{LocalChannelName}' did not answer in time.");
 				}
 
-				var c = new RemoteConnection(_pipeClient.PipeStream, new CommandEnd(this, commandType != CommandType.ReleaseChannel));
+				var c = new RemoteConnection(_pipeClient.PipeStream, new CommandEnd(this, commandType != CommandType.ReleaseChannel), Formatter);
 				c.SerializeControlData(commandType);
 
 				return c;

@@ -3,9 +3,13 @@
  * client connection carries one command, read from its CommandType and served with the Messages
  * layouts on the pipe server's thread. It creates hosts and proxies through the marshalers that
  * [RemotingService] names, keeps proxies by object id, and connects client ends to channels.
+ * Objects that it hands out by reference are served through private hosts, which stay published
+ * while the other side holds a reference count on them or for CallbackTimeout after they were
+ * last handed out.
  */
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -21,12 +25,19 @@ namespace Brimeto.Remoting.Channels
 		private const int BlockSize = 4096;
 		private const int BlockCount = 16;
 
+		private static readonly TimeSpan CallbackTimeout = TimeSpan.FromMinutes(1);
+
 		private readonly object _sync = new object();
 		private readonly ConcurrentDictionary<string, (Type Type, Func<object> Create)> _services = new();
 		private readonly ConcurrentDictionary<string, (Type Type, Func<object> Create)> _factories = new();
 		private readonly ConcurrentDictionary<Type, IRemotingServiceMarshaler> _marshalers = new();
 		private readonly SinglyLinkedDictionary<RemoteObjectId, IRemotingHost> _hosts = new();
 		private readonly SinglyLinkedDictionary<RemoteObjectId, object> _proxies = new();
+		private readonly Dictionary<object, IRemotingHost> _privateHosts = new();
+		private readonly HashSet<RemoteObjectId> _countedObjects = new();
+		private readonly ExpiringCollection<IRemotingHost> _expiringHosts;
+		private readonly ConcurrentDictionary<string, Lazy<ClientChannel>> _channels = new();
+		private readonly RemotingObjectFormatter _formatter;
 		private readonly HistoryBuffer<RemoteObjectId> _releasedObjects = new(64);
 		private readonly RefCount<RemoteObjectId, IRemotingHost> _objectRefCounts;
 		private readonly RefCount<string, object> _channelRefCount;
@@ -40,19 +51,29 @@ namespace Brimeto.Remoting.Channels
 		public RemotingCore(string channelName)
 		{
 			ChannelName = channelName;
+			_formatter = new RemotingObjectFormatter(this);
+			_expiringHosts = new ExpiringCollection<IRemotingHost>(CallbackTimeout, OnCallbackTimeout);
 
 			_objectRefCounts = new RefCount<RemoteObjectId, IRemotingHost>(
 				(objectId, host) =>
 				{
-					if (host != null)
+					lock (_sync)
 					{
-						lock (_sync) _hosts[objectId] = host;
+						_countedObjects.Add(objectId);
+
+						if (host != null)
+						{
+							_hosts[objectId] = host;
+						}
 					}
 				},
 				(objectId, _) =>
 				{
-					lock (_sync) _hosts.Remove(objectId);
-					_releasedObjects.Add(objectId);
+					lock (_sync)
+					{
+						_countedObjects.Remove(objectId);
+						RemoveHost(objectId);
+					}
 				});
 
 			_channelRefCount = new RefCount<string, object>(
@@ -81,7 +102,7 @@ namespace Brimeto.Remoting.Channels
 		/// <summary>
 		/// Connects a client end, whose proxies this endpoint keeps, to the channel named <paramref name="channelName"/>.
 		/// </summary>
-		public ClientChannel Connect(string channelName) => new ClientChannel(this, channelName);
+		public ClientChannel Connect(string channelName) => new ClientChannel(this, channelName, _formatter);
 
 		/// <summary>
 		/// Stops the server end, at once or, while a client holds a reservation, once it is released.
@@ -99,6 +120,11 @@ namespace Brimeto.Remoting.Channels
 			}
 
 			_pipeServer.Dispose();
+
+			foreach (Lazy<ClientChannel> channel in _channels.Values)
+			{
+				channel.Value.Dispose();
+			}
 		}
 
 		public Type[] CollectInterfaces(Type type) => type.GetInterfaces();
@@ -113,14 +139,26 @@ namespace Brimeto.Remoting.Channels
 			lock (_sync) return _proxies.TryGetValue(remoteObjectId, out instance);
 		}
 
+		/// <summary>
+		/// Serves an object handed out by reference; it is released after CallbackTimeout unless the
+		/// other side holds a reference count on it.
+		/// </summary>
 		public void PublishPrivateHost(IRemotingHost host)
 		{
-			lock (_sync) _hosts[host.ObjectId] = host;
+			lock (_sync)
+			{
+				_hosts[host.ObjectId] = host;
+				_privateHosts[host.RealObject] = host;
+				_expiringHosts.Add(host);
+
+				// Sweeps out the hosts whose timeout has passed.
+				_expiringHosts.TryTake(_ => false, out _);
+			}
 		}
 
 		public void UnpublishPrivateHost(IRemotingHost host)
 		{
-			lock (_sync) _hosts.Remove(host.ObjectId);
+			lock (_sync) RemoveHost(host.ObjectId);
 		}
 
 		public IRemotingHost CreateHost(Type type, RemoteObjectId objectId, object realObject)
@@ -143,13 +181,73 @@ namespace Brimeto.Remoting.Channels
 			return factory.CreateProxy(new RemotingProxySetup(channel, objectId));
 		}
 
+		/// <summary>
+		/// The type itself or the first of its interfaces that names its marshaler.
+		/// </summary>
+		internal Type GetServiceType(Type type) =>
+			new[] { type }.Concat(CollectInterfaces(type)).FirstOrDefault(candidate => candidate.IsDefined(typeof(RemotingServiceAttribute), false))
+			?? throw new RemotingException($"'{type.FullName}' and its interfaces name no remoting service.");
+
+		/// <summary>
+		/// The id under which <paramref name="realObject"/> is served, published on first use.
+		/// </summary>
+		internal RemoteObjectId GetPrivateHostId(object realObject)
+		{
+			lock (_sync)
+			{
+				if (_privateHosts.TryGetValue(realObject, out IRemotingHost host))
+				{
+					return host.ObjectId;
+				}
+			}
+
+			IRemotingHost newHost = CreateHost(GetServiceType(realObject.GetType()), RemoteObjectId.Create(), realObject);
+			PublishPrivateHost(newHost);
+
+			return newHost.ObjectId;
+		}
+
+		internal object GetHostedObject(RemoteObjectId objectId)
+		{
+			lock (_sync)
+			{
+				return _hosts.TryGetValue(objectId, out IRemotingHost host)
+					? host.RealObject
+					: throw new RemotingException($"Remote object {objectId} has been released.");
+			}
+		}
+
+		/// <summary>
+		/// One client end a channel name, through which references from that channel are called.
+		/// </summary>
+		internal ClientChannel GetChannel(string channelName) =>
+			_channels.GetOrAdd(channelName, name => new Lazy<ClientChannel>(() => Connect(name))).Value;
+
+		private void RemoveHost(RemoteObjectId objectId)
+		{
+			if (_hosts.TryGetValue(objectId, out IRemotingHost host))
+			{
+				_hosts.Remove(objectId);
+				_releasedObjects.Add(objectId);
+
+				if (host.RealObject != null && _privateHosts.TryGetValue(host.RealObject, out IRemotingHost privateHost) && privateHost == host)
+				{
+					_privateHosts.Remove(host.RealObject);
+				}
+			}
+		}
+
+		private void OnCallbackTimeout(IRemotingHost host)
+		{
+			if (!_countedObjects.Contains(host.ObjectId))
+			{
+				RemoveHost(host.ObjectId);
+			}
+		}
+
 		private IRemotingServiceMarshaler GetMarshaler(Type type)
 		{
-			RemotingServiceAttribute attribute = new[] { type }
-				.Concat(CollectInterfaces(type))
-				.Select(candidate => candidate.GetCustomAttribute<RemotingServiceAttribute>(false))
-				.FirstOrDefault(found => found != null)
-				?? throw new RemotingException($"'{type.FullName}' and its interfaces name no remoting service.");
+			RemotingServiceAttribute attribute = GetServiceType(type).GetCustomAttribute<RemotingServiceAttribute>(false);
 
 			return _marshalers.GetOrAdd(attribute.MarshalerType, marshalerType => (IRemotingServiceMarshaler)Activator.CreateInstance(marshalerType));
 		}
@@ -173,7 +271,7 @@ namespace Brimeto.Remoting.Channels
 
 		private void Serve(IPipeStream pipe)
 		{
-			var c = new RemoteConnection(pipe);
+			var c = new RemoteConnection(pipe, null, _formatter);
 
 			CommandType commandType;
 
