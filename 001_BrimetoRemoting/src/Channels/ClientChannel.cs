@@ -1,6 +1,7 @@
 /*
  * The client end of a channel. Each command takes the pipe alone and starts with its CommandType;
- * disposing the command's connection ends it and readies the pipe for the next one.
+ * disposing the command's connection ends it, and the next command reconnects the pipe, so that
+ * between commands the server end is free to serve others or to stop.
  */
 using System;
 using System.Threading;
@@ -100,7 +101,7 @@ namespace Brimeto.Remoting.Channels
 					throw new RemotingTimeoutException($"The remoting channel '{LocalChannelName}' did not answer in time.");
 				}
 
-				var c = new RemoteConnection(_pipeClient.PipeStream, new CommandEnd(this, commandType != CommandType.ReleaseChannel), Formatter);
+				var c = new RemoteConnection(_pipeClient.PipeStream, new CommandEnd(this), Formatter);
 				c.SerializeControlData(commandType);
 
 				return c;
@@ -126,20 +127,17 @@ namespace Brimeto.Remoting.Channels
 		private object GetProxy(Type interfaceType, RemoteObjectId objectId) =>
 			Core.GetOrCreateRemotingProxy(objectId, () => Core.RemotingFactoryService.CreateProxy(interfaceType, this, objectId));
 
-		/// <summary>
-		/// After a release the server end may stop, so the pipe is readied only when another command comes.
-		/// </summary>
-		private void EndCommand(bool reconnect)
+		private void EndCommand()
 		{
 			try
 			{
 				_pipeClient.Reset();
-				_isConnected = reconnect && _pipeClient.TryReconnect(ReconnectTimeoutInMilliseconds);
-			}
-			catch (RemotingException)
-			{
-				// The server end has stopped; the next command tries again.
 				_isConnected = false;
+
+				// Waits until the server end has ended the session too: the pipe's next writes start
+				// again at its first block, which the server may not have read yet.
+				var pipe = (MmfPipeStream)_pipeClient.PipeStream;
+				SpinWait.SpinUntil(() => pipe.IsOpen || pipe.IsWriteBufferClosed, ReconnectTimeoutInMilliseconds);
 			}
 			finally
 			{
@@ -149,16 +147,11 @@ namespace Brimeto.Remoting.Channels
 
 		private sealed class CommandEnd : IDisposable
 		{
-			private readonly bool _reconnect;
 			private ClientChannel _channel;
 
-			public CommandEnd(ClientChannel channel, bool reconnect)
-			{
-				_channel = channel;
-				_reconnect = reconnect;
-			}
+			public CommandEnd(ClientChannel channel) => _channel = channel;
 
-			public void Dispose() => Interlocked.Exchange(ref _channel, null)?.EndCommand(_reconnect);
+			public void Dispose() => Interlocked.Exchange(ref _channel, null)?.EndCommand();
 		}
 	}
 }

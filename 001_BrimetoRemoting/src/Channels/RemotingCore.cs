@@ -12,7 +12,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
+using System.Threading;
 using Brimeto.Remoting.Collections;
 using Brimeto.Remoting.IO;
 using Brimeto.Remoting.Proxies;
@@ -119,12 +119,12 @@ namespace Brimeto.Remoting.Channels
 				}
 			}
 
-			_pipeServer.Dispose();
-
 			foreach (Lazy<ClientChannel> channel in _channels.Values)
 			{
 				channel.Value.Dispose();
 			}
+
+			_pipeServer.Dispose();
 		}
 
 		public Type[] CollectInterfaces(Type type) => type.GetInterfaces();
@@ -266,7 +266,7 @@ namespace Brimeto.Remoting.Channels
 
 			// The release is served on the pipe server's own thread, which ends this command before
 			// the server can stop.
-			Task.Run(() => _pipeServer.Dispose());
+			new Thread(_pipeServer.Dispose) { IsBackground = true }.Start();
 		}
 
 		private void Serve(IPipeStream pipe)

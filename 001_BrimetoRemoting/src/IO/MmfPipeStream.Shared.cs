@@ -27,6 +27,11 @@ namespace Brimeto.Remoting.IO
 			}
 		}
 
+		/// <summary>
+		/// True once the peer has closed its end of the session.
+		/// </summary>
+		internal bool IsWriteBufferClosed => this.UnsafeIsWriteBufferClosed();
+
 		private unsafe int* SharedInt(int offset) => (int*)((byte*)this.mmfPointer + offset);
 
 		private unsafe int UnsafePullSession() => Volatile.Read(ref *this.SharedInt(this.sessionOffset));
