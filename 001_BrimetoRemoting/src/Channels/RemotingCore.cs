@@ -119,12 +119,7 @@ namespace Brimeto.Remoting.Channels
 				}
 			}
 
-			foreach (Lazy<ClientChannel> channel in _channels.Values)
-			{
-				channel.Value.Dispose();
-			}
-
-			_pipeServer.Dispose();
+			Stop();
 		}
 
 		public Type[] CollectInterfaces(Type type) => type.GetInterfaces();
@@ -266,7 +261,17 @@ namespace Brimeto.Remoting.Channels
 
 			// The release is served on the pipe server's own thread, which ends this command before
 			// the server can stop.
-			new Thread(_pipeServer.Dispose) { IsBackground = true }.Start();
+			new Thread(Stop) { IsBackground = true }.Start();
+		}
+
+		private void Stop()
+		{
+			foreach (Lazy<ClientChannel> channel in _channels.Values)
+			{
+				channel.Value.Dispose();
+			}
+
+			_pipeServer.Dispose();
 		}
 
 		private void Serve(IPipeStream pipe)
