@@ -53,9 +53,13 @@ namespace FabStation.Tests
         }
 
         [Fact]
-        public void Pipe_ConnectingToANameNoServerHas_Fails()
+        public void Pipe_ConnectingToANameNoServerHas_Fails_AndStartingOnATakenName_IsRefused()
         {
             Assert.Throws<RemotingIOException>(() => PipeClient.Connect(NewName()));
+
+            var name = NewName();
+            using (new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, PipeNames.GetNewConnectionWaitHandleName(name)))
+                Assert.Throws<InvalidOperationException>(() => PipeServer.Start(name, 64, 4, _ => { }));
         }
 
         // Runs server on the pipe server's thread and client on this one, over one connection.

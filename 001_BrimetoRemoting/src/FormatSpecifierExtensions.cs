@@ -9,6 +9,7 @@ namespace Brimeto.Remoting
 			return type switch
 			{
 				FormatSpecifier.Exception => "Exception",
+				FormatSpecifier.None => "None",
 				FormatSpecifier.Object => "Object",
 				FormatSpecifier.Unmanaged => "Unmanaged",
 				FormatSpecifier.UnmanagedArray => "UnmanagedArray",

@@ -41,11 +41,12 @@ namespace Brimeto.Remoting
 				count++;
 
 				RefCounts[item] = count;
-			}
 
-			if (count == 1)
-			{
-				OnCreation?.Invoke(item, context);
+				// Inside the lock, so a creation and a destruction of one item run in the order of their counts.
+				if (count == 1)
+				{
+					OnCreation?.Invoke(item, context);
+				}
 			}
 		}
 
@@ -71,11 +72,11 @@ namespace Brimeto.Remoting
 				{
 					RefCounts.Remove(item);
 				}
-			}
 
-			if (count == 0)
-			{
-				OnDestruction?.Invoke(item, context);
+				if (count == 0)
+				{
+					OnDestruction?.Invoke(item, context);
+				}
 			}
 		}
 	}

@@ -125,8 +125,16 @@ namespace Brimeto.Remoting.IO
                 {
                     view.Read(0, out this.header);
                     // Only the magic number is checked here; sizes and offsets are checked against
-                    // the full view in HeaderFitsView.
-                    this.header.EnsureValid();
+                    // the full view in HeaderFitsView. A wrong one releases the mapping, as there.
+                    try
+                    {
+                        this.header.EnsureValid();
+                    }
+                    catch
+                    {
+                        this.mmf.Dispose();
+                        throw;
+                    }
                 }
             }
 

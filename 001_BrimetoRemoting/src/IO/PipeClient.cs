@@ -40,6 +40,7 @@ namespace Brimeto.Remoting.IO
             }
             catch (Exception ex)
             {
+                this.Pipe?.Dispose();
                 throw new RemotingIOException($"Cannot connect to remoting service '{name}' because it does not exist.", ex);
             }
         }
@@ -73,7 +74,17 @@ namespace Brimeto.Remoting.IO
         public static PipeClient Connect(string name)
         {
             var instance = new PipeClient(name);
-            instance.Prepare();
+
+            try
+            {
+                instance.Prepare();
+            }
+            catch
+            {
+                instance.Dispose();
+                throw;
+            }
+
             return instance;
         }
 

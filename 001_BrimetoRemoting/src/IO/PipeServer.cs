@@ -87,6 +87,14 @@ namespace Brimeto.Remoting.IO
 
             IsDisposed = true;
 
+            // The constructor failed before the loop started: there is no loop to stop and no
+            // client slot to take, only the handles it opened.
+            if (ServerThread == null)
+            {
+                DisposeHandles();
+                return;
+            }
+
             // Takes the client slot with a 10 ms wait. Success means the slot the loop released
             // was still unclaimed, so the loop is parked on the event and can be woken and joined.
             // A timeout means the loop may be inside a connection, so disposal is deferred.
