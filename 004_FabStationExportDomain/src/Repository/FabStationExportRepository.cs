@@ -50,7 +50,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to set transformation plane.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to set transformation plane. Error: {0}", ex.Message));
             }
         }
 
@@ -67,7 +67,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to display prompt in Tekla Structures.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to display prompt in Tekla Structures. Error: {0}", ex.Message));
             }
         }
 
@@ -80,7 +80,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get selected objects from Tekla Structures.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get selected objects from Tekla Structures. Error: {0}", ex.Message));
             }
         }
 
@@ -92,7 +92,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get selected objects from Tekla Structures.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get selected objects from Tekla Structures. Error: {0}", ex.Message));
             }
         }
 
@@ -109,7 +109,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to create MIS file from selected objects in Tekla Structures.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to create MIS file from selected objects in Tekla Structures. Error: {0}", ex.Message));
             }
         }
         public void teklaDisplayReport(string fileName)
@@ -123,7 +123,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to display report in Tekla Structures.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to display report in Tekla Structures. Error: {0}", ex.Message));
             }
         }
 
@@ -139,7 +139,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to check if numbering is up to date in Tekla Structures.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to check if numbering is up to date in Tekla Structures. Error: {0}", ex.Message));
             }
         }
 
@@ -152,7 +152,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to add GUIDs to drawing data in Tekla Structures.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to add GUIDs to drawing data in Tekla Structures. Error: {0}", ex.Message));
             }
         }
 
@@ -166,7 +166,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to set transformation plane.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to set transformation plane. Error: {0}", ex.Message));
             }
         }
 
@@ -179,7 +179,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get active drawing.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get active drawing. Error: {0}", ex.Message));
             }
         }
         public DrawingEnumerator GetDrawings()
@@ -191,7 +191,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get selected drawings.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get selected drawings. Error: {0}", ex.Message));
             }
         }
         public DrawingEnumerator GetSelectedDrawings()
@@ -203,7 +203,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get selected drawings.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get selected drawings. Error: {0}", ex.Message));
             }
         }
         public bool SetActiveDrawing(Drawing drawing)
@@ -213,9 +213,13 @@ namespace FabStationExportDomain.Repository
                 DrawingHandler draw = new DrawingHandler();
                 return draw.SetActiveDrawing(drawing, false);
             }
+            catch (CannotPerformOperationDrawingNotUpToDateException)
+            {
+                throw; // the caller reports such a drawing and goes on with the others
+            }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to set active drawings.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to set active drawings. Error: {0}", ex.Message));
             }
         }
         public void CloseActiveDrawing()
@@ -227,7 +231,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to close drawings.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to close drawings. Error: {0}", ex.Message));
             }
         }
 
@@ -239,7 +243,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to add keep selection.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to add keep selection. Error: {0}", ex.Message));
             }
         }
 
@@ -277,14 +281,12 @@ namespace FabStationExportDomain.Repository
                 component.SetAttribute("ExcludeSnglPrtAsmb", 0);
                 component.SetAttribute("LocsFromOrganizer", 1);
 
-                component.Insert();
-
                 var isInserted = component.Insert();
                 return isInserted;
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to add input position to component.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to add input position to component. Error: {0}", ex.Message));
             }
         }
 
@@ -297,7 +299,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to select keep selection.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to select keep selection. Error: {0}", ex.Message));
             }
         }
         public CoordinateSystem GetCoordinateSystem(Part TeklaPart)
@@ -308,7 +310,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get coordinate system.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get coordinate system. Error: {0}", ex.Message));
             }
         }
         public Vector GetNormalAxisX(CoordinateSystem partSystem)
@@ -319,7 +321,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get normal X axis", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get normal X axis. Error: {0}", ex.Message));
             }
         }
 
@@ -331,7 +333,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get normal Y axis.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get normal Y axis. Error: {0}", ex.Message));
             }
         }
 
@@ -343,7 +345,7 @@ namespace FabStationExportDomain.Repository
             }
             catch (Exception ex)
             {
-                throw new FabStationExportBadRequestException(string.Format("Failed to get Cross product of X and Y axis.", ex.Message));
+                throw new FabStationExportBadRequestException(string.Format("Failed to get Cross product of X and Y axis. Error: {0}", ex.Message));
             }
         }
         public List<ModelObject> GetObjectsWithOutdatedNumbering(Model model)
