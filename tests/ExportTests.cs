@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using FabStationExport;
 using Xunit;
 
 namespace FabStation.Tests
@@ -42,8 +43,11 @@ namespace FabStation.Tests
         {
             using (var model = new ModelFolder())
             {
-                var exportService = model.CreateExportService("Job 2");
+                var teklaModel = new Tekla.Structures.Model.Model();
+                var userPlane = teklaModel.GetWorkPlaneHandler().GetCurrentTransformationPlane();
+                var exportService = model.CreateExportService("Job 2", teklaModel);
                 Assert.True(exportService.ExportForFabricationData(out _, "", "", "", true));
+                Assert.Same(userPlane, teklaModel.GetWorkPlaneHandler().GetCurrentTransformationPlane());
                 Assert.True(exportService.ExportIFCAndKSS(out var errors, false, true, false, "", true, false));
                 Assert.Empty(errors);
                 using (var zip = OpenZip(model, "Job 2"))
@@ -82,12 +86,49 @@ namespace FabStation.Tests
         {
             using (var model = new ModelFolder())
             {
-                var exportService = model.CreateExportService(" ");
-                Assert.False(exportService.ExportForFabricationData(out var errors, "", "", "", true));
-                Assert.Contains("Output ZIP filename can not be blank.", errors);
-                Assert.False(exportService.ExportIFCAndKSS(out errors, false, true, false, "", true, true));
-                Assert.Contains("Output ZIP filename can not be blank.", errors);
+                // A name of characters that file names cannot hold is empty too, and leaves the other packages alone.
+                foreach (var name in new[] { " ", "/" })
+                {
+                    var exportService = model.CreateExportService(name);
+                    var otherPackage = Path.Combine(exportService.FabStationFolder, "Other.zip");
+                    File.WriteAllText(otherPackage, "");
+                    Assert.False(exportService.ExportForFabricationData(out var errors, "", "", "", true));
+                    Assert.Contains("Output ZIP filename can not be blank.", errors);
+                    Assert.False(exportService.ExportIFCAndKSS(out errors, false, true, false, "", true, true));
+                    Assert.Contains("Output ZIP filename can not be blank.", errors);
+                    Assert.True(File.Exists(otherPackage));
+                }
                 Assert.NotEmpty(Directory.GetFiles(Path.Combine(model.Folder, "reports"), "Fab Data Export Log_*.xsr"));
+            }
+        }
+
+        [Fact]
+        public void Step01_ReportsADrawingThatIsNotUpToDate_AndPrintsAndPacksTheOthers()
+        {
+            using (var model = new ModelFolder())
+            {
+                File.AppendAllText(Path.Combine(model.Folder, "model.txt"), "drawing;A;[B2];OLD;1;0\n");
+                var exportService = model.CreateExportService("Job 6");
+                Assert.False(exportService.ExportForFabricationData(out var errors, "", "", "", true, isExportOnlyKISSFile: true, isPrintPdf: true));
+                Assert.Equal(new[] { "[B2] OLD Drawing Could Not Be Printed" }, errors);
+                using (var zip = OpenZip(model, "Job 6"))
+                    Assert.Equal(3, zip.Entries.Count(e => e.FullName.EndsWith(".pdf")));
+            }
+        }
+
+        [Fact]
+        public void ApplicationLogicStep01_PrintsAssemblyDrawings_AndRefusesANameWithNoValidCharacter()
+        {
+            using (var model = new ModelFolder())
+            {
+                var logic = new ApplicationLogic { ZipFileName = "/" };
+                var otherPackage = Path.Combine(logic.FabStationFolder, "Other.zip");
+                File.WriteAllText(otherPackage, "");
+                Assert.False(logic.ExportForFabricationData());
+                Assert.True(File.Exists(otherPackage));
+                logic.ZipFileName = "Job 7";
+                logic.ExportForFabricationData();
+                Assert.True(File.Exists(Path.Combine(logic.PackageFolder, "PDF Assemblies", "B1.pdf")));
             }
         }
 

@@ -32,9 +32,9 @@ namespace FabStation.Tests
             Environment.SetEnvironmentVariable("TEKLA_MODEL", Folder);
         }
 
-        public ExportService CreateExportService(string zipFileName)
+        public ExportService CreateExportService(string zipFileName, Tekla.Structures.Model.Model teklaModel = null)
         {
-            var exportService = new ExportService(new FabStationExportRepository(new Tekla.Structures.Model.Model()));
+            var exportService = new ExportService(new FabStationExportRepository(teklaModel ?? new Tekla.Structures.Model.Model()));
             exportService.SettingsFileWriter("IFCExportSettings", ApplicationResources.IFCExportSettings);
             exportService.SettingsFileWriter("PrinterSettings", ApplicationResources.PrintSettings);
             exportService.SettingsFileWriter("Settings", ApplicationResources.Settings);

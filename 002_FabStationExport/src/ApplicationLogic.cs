@@ -153,9 +153,11 @@ namespace FabStationExport
             //Create Bool Log
             bool resultBool = true;
 
+            TransformationPlane currentTransformationPlane = null;
+
             try
             {
-                TransformationPlane currentTransformationPlane = Model.GetWorkPlaneHandler().GetCurrentTransformationPlane();
+                currentTransformationPlane = Model.GetWorkPlaneHandler().GetCurrentTransformationPlane();
                 Model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane());
 
                 //Create Check Bool
@@ -180,7 +182,7 @@ namespace FabStationExport
                 //Output Log
                 List<string> outputLog = new List<string>();
 
-                if (ZipFileName.Trim() != "")
+                if (GetValidFileName(ZipFileName).Trim() != "")
                 {
 
                     ZipFileName = GetValidFileName(ZipFileName);
@@ -416,14 +418,17 @@ namespace FabStationExport
 
                     OutputLogData(outputReportName, outputLog);
                 }
-
-                Model.GetWorkPlaneHandler().SetCurrentTransformationPlane(currentTransformationPlane);
             }
             catch (System.Exception ex)
             {
                 resultBool = false;
 
                 System.Windows.Forms.MessageBox.Show("An Unknown ERROR Occurred. " + ex.Message);
+            }
+            finally
+            {
+                //Back to the User's Work Plane, Also After an Error
+                if (currentTransformationPlane != null) Model.GetWorkPlaneHandler().SetCurrentTransformationPlane(currentTransformationPlane);
             }
 
             return resultBool;
@@ -493,7 +498,7 @@ namespace FabStationExport
                             string currentDrawingNameType = "";
                             string currentPdfFolder = PackageFolder;
 
-                            if (drawingType == typeof(AssemblyDrawing) && !ExportMultiDrawings)
+                            if (drawingType == typeof(AssemblyDrawing))
                             {
                                 currentPdfFolder = assDrawingsDir;
                                 currentDrawingNameType = drawingNameAss;
@@ -613,6 +618,7 @@ namespace FabStationExport
                                 drawingHandler.CloseActiveDrawing(false);
                             }
 
+                            process.Dispose();
 
 
                             currentDrawingNumber += 1;
@@ -792,9 +798,11 @@ namespace FabStationExport
             //Create Bool Log
             bool resultBool = true;
 
+            TransformationPlane currentTransformationPlane = null;
+
             try
             {
-                TransformationPlane currentTransformationPlane = Model.GetWorkPlaneHandler().GetCurrentTransformationPlane();
+                currentTransformationPlane = Model.GetWorkPlaneHandler().GetCurrentTransformationPlane();
                 Model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane());
 
 
@@ -805,7 +813,7 @@ namespace FabStationExport
                 //Output Log
                 List<string> outputLog = new List<string>();
 
-                if (ZipFileName.Trim() != "")
+                if (GetValidFileName(ZipFileName).Trim() != "")
                 {
 
                     ZipFileName = GetValidFileName(ZipFileName);
@@ -1058,14 +1066,17 @@ namespace FabStationExport
 
                     OutputLogData(outputReportName, outputLog);
                 }
-
-                Model.GetWorkPlaneHandler().SetCurrentTransformationPlane(currentTransformationPlane);
             }
             catch (System.Exception ex)
             {
                 resultBool = false;
 
                 System.Windows.Forms.MessageBox.Show("An Unknown ERROR Occurred. " + ex.Message);
+            }
+            finally
+            {
+                //Back to the User's Work Plane, Also After an Error
+                if (currentTransformationPlane != null) Model.GetWorkPlaneHandler().SetCurrentTransformationPlane(currentTransformationPlane);
             }
 
             return resultBool;

@@ -12,6 +12,7 @@ namespace Tekla.Structures.Drawing
         internal abstract string Type { get; }
         public string Mark { get; set; }
         public string Name { get; set; }
+        internal bool UpToDate = true;
 
         /// <summary>The plot file name: the mark, led by the project number when asked.</summary>
         public string GetPlotFileName(bool withProjectNumber) =>
@@ -48,6 +49,7 @@ namespace Tekla.Structures.Drawing
         public bool SetActiveDrawing(Drawing drawing, bool visible)
         {
             var data = ModelData.Current;
+            if (!drawing.UpToDate) throw new CannotPerformOperationDrawingNotUpToDateException();
             data.ActiveDrawing = drawing;
             File.WriteAllText(ModelData.ActiveDrawingFile, string.Join(";", drawing.Type, drawing.Mark, drawing.Name, data.ProjectNumber, data.ProjectName));
             return true;

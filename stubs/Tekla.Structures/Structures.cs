@@ -19,7 +19,7 @@ namespace Tekla.Structures
     /// The model: TEKLA_MODEL names its folder (else the current folder). Its model.txt lists, one per line:
     /// project;NUMBER;NAME
     /// part;GUID;ASSEMBLY_GUID;MAIN_PART(1/0);NAME;PROFILE;MATERIAL;ox,oy,oz;xx,xy,xz;yx,yy,yz;NUMBERED(1/0);SELECTED(1/0)
-    /// drawing;A|W|M;MARK;NAME;SELECTED(1/0)
+    /// drawing;A|W|M;MARK;NAME;SELECTED(1/0)[;UP_TO_DATE(1/0), 1 when left out]
     /// </summary>
     internal class ModelData
     {
@@ -85,7 +85,7 @@ namespace Tekla.Structures
                         break;
                     case "drawing":
                         Drawing.Drawing drawing = f[1] == "A" ? new Drawing.AssemblyDrawing() : f[1] == "W" ? (Drawing.Drawing)new Drawing.SinglePartDrawing() : new Drawing.MultiDrawing();
-                        drawing.Mark = f[2]; drawing.Name = f[3];
+                        drawing.Mark = f[2]; drawing.Name = f[3]; drawing.UpToDate = f.Length < 6 || f[5] == "1";
                         data.Drawings.Add(drawing);
                         if (f[4] == "1") data.SelectedDrawings.Add(drawing);
                         break;

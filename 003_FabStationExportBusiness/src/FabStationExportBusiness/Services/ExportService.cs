@@ -163,9 +163,10 @@ namespace FabStationExportBusiness.Services
         {
             bool success = true;
             assemblyErrors = new List<string>();
+            TransformationPlane currentTransform = null;
             try
             {
-                TransformationPlane currentTransform = _fabStationExportRepository.setTransformationPlane();
+                currentTransform = _fabStationExportRepository.setTransformationPlane();
 
                 bool NumberingUpToDate = true;
                 AssemblyOrientationProject = new AssemblyOrientationProject();
@@ -178,7 +179,7 @@ namespace FabStationExportBusiness.Services
 
                 List<string> OutputLog = new List<string>();
                 
-                if (ZipFileName.Trim() != "")
+                if (GetValidFileName(ZipFileName).Trim() != "")
                 {
                     ZipFileName = GetValidFileName(ZipFileName);
                     PackageFolder = Path.Combine(FabStationFolder, ZipFileName);
@@ -435,13 +436,17 @@ namespace FabStationExportBusiness.Services
                     assemblyErrors.AddRange(OutputLog);
                     OutputLogData(exportLogName, OutputLog);
                 }
-
-                _fabStationExportRepository.setCurrentTransformationPlane(currentTransform);
             }
             catch (Exception ex)
             {
                 success = false;
                 System.Windows.Forms.MessageBox.Show(new System.Windows.Forms.Form() { TopMost = true }, "An Unknown ERROR Occurred. " + ex.Message);
+            }
+            finally
+            {
+                // Also after the early returns and errors, the model goes back to the user's work plane.
+                if (currentTransform != null)
+                    _fabStationExportRepository.setCurrentTransformationPlane(currentTransform);
             }
 
             if (CancelDownload)
@@ -457,10 +462,11 @@ namespace FabStationExportBusiness.Services
         {
             bool success = true;
             ifcErrors = new List<string>();
+            TransformationPlane currentTransform = null;
 
             try
             {
-                TransformationPlane currentTransform = _fabStationExportRepository.setTransformationPlane();
+                currentTransform = _fabStationExportRepository.setTransformationPlane();
 
                 string exportLogName = "IFC Export Check Log";
                 string componentsProcessed = "Scanning Selected Objects for IFC Export";
@@ -469,7 +475,7 @@ namespace FabStationExportBusiness.Services
                 List<string> OutputLog = new List<string>();
 
 
-                if (ZipFileName.Trim() != "")
+                if (GetValidFileName(ZipFileName).Trim() != "")
                 {
 
                     ZipFileName = GetValidFileName(ZipFileName);
@@ -749,13 +755,17 @@ System.Windows.Forms.MessageBoxIcon.Question);
                     ifcErrors.AddRange(OutputLog);
                     OutputLogData(exportLogName, OutputLog);
                 }
-
-                _fabStationExportRepository.setCurrentTransformationPlane(currentTransform);
             }
             catch (Exception ex)
             {
                 success = false;
                 System.Windows.Forms.MessageBox.Show(new System.Windows.Forms.Form() { TopMost = true }, "An Unknown ERROR Occurred. " + ex.Message);
+            }
+            finally
+            {
+                // Also after the early returns and errors, the model goes back to the user's work plane.
+                if (currentTransform != null)
+                    _fabStationExportRepository.setCurrentTransformationPlane(currentTransform);
             }
 
 
@@ -950,7 +960,16 @@ System.Windows.Forms.MessageBoxIcon.Question);
                             }
 
                             string outputFilename = string.Empty;
-                            printSuccess = _fabStationExportRepository.SetActiveDrawing(drawing);
+                            try
+                            {
+                                printSuccess = _fabStationExportRepository.SetActiveDrawing(drawing);
+                            }
+                            catch (Tekla.Structures.Drawing.CannotPerformOperationDrawingNotUpToDateException)
+                            {
+                                OutputLog.Add(drawing.Mark + " " + drawing.Name + " Drawing Could Not Be Printed");
+                                PDFName1 = string.Empty;
+                                continue;
+                            }
 
                             Drawing plot = _fabStationExportRepository.GetDrawingPlot();
                             PDFName = plot.GetPlotFileName(true);
@@ -1275,7 +1294,8 @@ System.Windows.Forms.MessageBoxIcon.Question);
                 }
                 else
                 {
-                    packageZip.ExtractZip(fullZipPath, PackageFolder, "");
+                    // The files this step has just made stay; the package's other files come back from the zip.
+                    packageZip.ExtractZip(fullZipPath, PackageFolder, FastZip.Overwrite.Never, null, "", "", false);
                     packageZip.CreateZip(fullZipPath, PackageFolder, true, "");
                 }
 
