@@ -103,11 +103,11 @@ namespace FabStation.Tests
         }
 
         [Fact]
-        public void Step01_ReportsADrawingThatIsNotUpToDate_AndPrintsAndPacksTheOthers()
+        public void Step01_ReportsADrawingThatIsNotUpToDate_AndPrintsAndPacksTheOtherSelectedOnes()
         {
             using (var model = new ModelFolder())
             {
-                File.AppendAllText(Path.Combine(model.Folder, "model.txt"), "drawing;A;[B2];OLD;1;0\n");
+                File.AppendAllText(Path.Combine(model.Folder, "model.txt"), "drawing;A;[B2];OLD;1;0\ndrawing;W;[P9];NOT SELECTED;0\n");
                 var exportService = model.CreateExportService("Job 6");
                 Assert.False(exportService.ExportForFabricationData(out var errors, "", "", "", true, isExportOnlyKISSFile: true, isPrintPdf: true));
                 Assert.Equal(new[] { "[B2] OLD Drawing Could Not Be Printed" }, errors);

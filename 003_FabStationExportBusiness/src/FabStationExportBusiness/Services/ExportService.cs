@@ -817,7 +817,7 @@ System.Windows.Forms.MessageBoxIcon.Question);
             {
                 _fabStationExportRepository.GetDrawingPlot();
 
-                Tekla.Structures.Drawing.DrawingEnumerator drawEnum = _fabStationExportRepository.GetDrawings();
+                Tekla.Structures.Drawing.DrawingEnumerator drawEnum = _fabStationExportRepository.GetSelectedDrawings();
                 if (CancelDownload)
                 {
                     OutputLog.Add("You cancelled PDF printing. If PDF are required for the project, please export PDFs again.");
