@@ -435,17 +435,17 @@ namespace Brimeto.Remoting
 		private void AlignReadBuffer<T>()
 			where T : unmanaged
 		{
-			int num = Math.Min(SizeOf<T>(), DefaultAlignmentSize);
+			int size = Math.Min(SizeOf<T>(), DefaultAlignmentSize);
 
-			AlignReadBuffer(num);
+			AlignReadBuffer(size);
 		}
 
 		private void AlignWriteBuffer<T>()
 			where T : unmanaged
 		{
-			int num = Math.Min(SizeOf<T>(), DefaultAlignmentSize);
+			int size = Math.Min(SizeOf<T>(), DefaultAlignmentSize);
 
-			AlignWriteBuffer(num);
+			AlignWriteBuffer(size);
 		}
 
 		private void AlignReadBuffer(int size = DefaultAlignmentSize)

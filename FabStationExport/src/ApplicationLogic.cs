@@ -271,7 +271,7 @@ namespace FabStationExport
                                 {
 
                                         int currentNumber = 1;
-                                        int checkInterval2 = 1;
+                                        int progressIndex = 1;
 
                                         while (modEnum.MoveNext())
                                         {
@@ -302,16 +302,16 @@ namespace FabStationExport
 
                                         }
 
-                                        //Report Out Every checkInterval2
-                                        if ( checkInterval2 == checkInterval) 
+                                        //Report Out Every checkInterval
+                                        if ( progressIndex == checkInterval) 
                                         {
 
-                                            checkInterval2 = 1;
+                                            progressIndex = 1;
                                             Tekla.Structures.Model.Operations.Operation.DisplayPrompt(processStep1 + " " + currentNumber.ToString() + " - " + setCount.ToString());
                                         }
                                         else
                                         {
-                                            checkInterval2 += 1;
+                                            progressIndex += 1;
                                         }
 
                                         currentNumber += 1;
@@ -884,7 +884,7 @@ namespace FabStationExport
                                 if (goodToExport == true)
                                 {
                                     int currentNumber = 1;
-                                    int checkInterval2 = 1;
+                                    int progressIndex = 1;
 
                                     System.Collections.ArrayList selArrayList = new System.Collections.ArrayList();
 
@@ -900,16 +900,16 @@ namespace FabStationExport
 
                                         }
 
-                                        //Report Out Every checkInterval2
-                                        if (checkInterval2 == checkInterval)
+                                        //Report Out Every checkInterval
+                                        if (progressIndex == checkInterval)
                                         {
 
-                                            checkInterval2 = 1;
+                                            progressIndex = 1;
                                             Tekla.Structures.Model.Operations.Operation.DisplayPrompt(processStep2 + " " + currentNumber.ToString() + " - " + setCount.ToString());
                                         }
                                         else
                                         {
-                                            checkInterval2 += 1;
+                                            progressIndex += 1;
                                         }
 
                                         currentNumber += 1;

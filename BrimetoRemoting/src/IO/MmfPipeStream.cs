@@ -153,8 +153,8 @@ namespace Brimeto.Remoting.IO
 
             // Pins the view handle so the raw pointer taken next stays usable; Dispose balances
             // this with DangerousRelease.
-            var b = false;
-            this.mmfView.SafeMemoryMappedViewHandle.DangerousAddRef(ref b);
+            var refAdded = false;
+            this.mmfView.SafeMemoryMappedViewHandle.DangerousAddRef(ref refAdded);
             this.mmfPointer = this.mmfView.SafeMemoryMappedViewHandle.DangerousGetHandle();
 
             // This EventWaitHandle constructor creates the named event or opens the existing one,

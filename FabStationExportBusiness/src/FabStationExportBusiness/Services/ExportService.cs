@@ -262,7 +262,7 @@ namespace FabStationExportBusiness.Services
                             {
                                 int index = 1;
                                 int progressIndex = 1;
-                                int MKM = 0;
+                                int isMainPart = 0;
 
                                 while (selectedObjs.MoveNext())
                                 {
@@ -275,10 +275,10 @@ namespace FabStationExportBusiness.Services
                                         if (!NumberingUpToDate)
                                             break;
 
-                                        MKM = 0;
-                                        ((ModelObject)assemblyPart).GetReportProperty("MAIN_PART", ref MKM);
+                                        isMainPart = 0;
+                                        ((ModelObject)assemblyPart).GetReportProperty("MAIN_PART", ref isMainPart);
 
-                                        if (MKM == 1)
+                                        if (isMainPart == 1)
                                         {
                                             AssemblyOrientationProject.AssemblyOrientations.Add(GetAssemblyOrientation(assemblyPart));
                                         }
@@ -297,7 +297,7 @@ namespace FabStationExportBusiness.Services
                                         progressIndex++;
                                     }
                                     index++;
-                                    MKM = 0;
+                                    isMainPart = 0;
 
                                 }
 
@@ -880,7 +880,7 @@ System.Windows.Forms.MessageBoxIcon.Question);
                         bool printSuccess = false;
                         string path1 = path;
                         string partpath1 = partpath;
-                        string PDFName1 = "";
+                        string drawingNaming = "";
 
                         if (path1.ToString() != "")
                         {
@@ -917,8 +917,8 @@ System.Windows.Forms.MessageBoxIcon.Question);
                             if (dType == typeof(AssemblyDrawing))
                             {
                                 PDFFolder = assDrawingsDir;
-                                PDFName1 = assemblyDrawingNaming;
-                                PDFName = DrawingMark(drawing, PDFName1);
+                                drawingNaming = assemblyDrawingNaming;
+                                PDFName = DrawingMark(drawing, drawingNaming);
                                 if (assemblyNameList.ContainsKey(PDFName) && !assemblyNameList[PDFName].Contains(PDFName))
                                 {
                                     assemblyNameList[PDFName].Add(PDFName);
@@ -935,13 +935,13 @@ System.Windows.Forms.MessageBoxIcon.Question);
                             else if (dType == typeof(SinglePartDrawing))
                             {
                                 PDFFolder = partDrawingsDir;
-                                PDFName1 = partDrawingNaming;
+                                drawingNaming = partDrawingNaming;
                             }
                             else if (dType == typeof(MultiDrawing) && ExportMultiDrawings)
                             {
                                 PDFFolder = mulDrawingsDir;
-                                PDFName1 = multiDrawingNaming;
-                                PDFName = DrawingMark(drawing, PDFName1);
+                                drawingNaming = multiDrawingNaming;
+                                PDFName = DrawingMark(drawing, drawingNaming);
                                 if (assemblyNameList.ContainsKey(PDFName) && !assemblyNameList[PDFName].Contains(PDFName))
                                 {
                                     assemblyNameList[PDFName].Add(PDFName);
@@ -967,7 +967,7 @@ System.Windows.Forms.MessageBoxIcon.Question);
                             catch (Tekla.Structures.Drawing.CannotPerformOperationDrawingNotUpToDateException)
                             {
                                 OutputLog.Add(drawing.Mark + " " + drawing.Name + " Drawing Could Not Be Printed");
-                                PDFName1 = string.Empty;
+                                drawingNaming = string.Empty;
                                 continue;
                             }
 
@@ -991,7 +991,7 @@ System.Windows.Forms.MessageBoxIcon.Question);
                                 realPdfName = realPdfName.TrimStart(removeChars);
                             }
 
-                            printFile = PrintDrawingName(drawing, PDFName1, PDFFolder, PDFName, out outputFilename);
+                            printFile = PrintDrawingName(drawing, drawingNaming, PDFFolder, PDFName, out outputFilename);
 
                             if (Directory.Exists(path1) || Directory.Exists(partpath1))
                             {
@@ -1147,7 +1147,7 @@ System.Windows.Forms.MessageBoxIcon.Question);
                             else if ((isExistFile))
                                 _fabStationExportRepository.teklaDisplayPrompt(string.Format("Printing PDF Drawings: {0} of {1}", currDrawingIndex, drawingCount));
 
-                            PDFName1 = string.Empty;
+                            drawingNaming = string.Empty;
                             PDFFolder = string.Empty;
                             PDFName = string.Empty;
                             DPMArguments = string.Empty;
