@@ -103,18 +103,18 @@ namespace FabStationExport
         {
             AssemblyOrientation resultOrientation = new AssemblyOrientation();
 
-            CoordinateSystem coordSyst = ((ModelObject)TeklaPart).GetCoordinateSystem();
+            CoordinateSystem coordSyst = TeklaPart.GetCoordinateSystem();
 
 
             Tekla.Structures.Geometry3d.Vector itemXAxisVector = coordSyst.AxisX.GetNormal();
             Tekla.Structures.Geometry3d.Vector itemYAxisVector = coordSyst.AxisY.GetNormal();
             Tekla.Structures.Geometry3d.Vector itemZVector = itemXAxisVector.Cross(itemYAxisVector);
 
-            resultOrientation.MainPartGuid = ((Tekla.Structures.Model.Object)(TeklaPart)).Identifier.GUID;
-            resultOrientation.AssemblyGuid = ((Tekla.Structures.Model.Object)(TeklaPart.GetAssembly())).Identifier.GUID;
+            resultOrientation.MainPartGuid = TeklaPart.Identifier.GUID;
+            resultOrientation.AssemblyGuid = TeklaPart.GetAssembly().Identifier.GUID;
 
-            resultOrientation.MainIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(resultOrientation.MainPartGuid).value.ToString();
-            resultOrientation.AssemblyIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(resultOrientation.AssemblyGuid).value.ToString();
+            resultOrientation.MainIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(resultOrientation.MainPartGuid).value;
+            resultOrientation.AssemblyIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(resultOrientation.AssemblyGuid).value;
 
             resultOrientation.OriginPoint = new Orientation.Point(coordSyst.Origin.X, coordSyst.Origin.Y, coordSyst.Origin.Z);
 
@@ -127,7 +127,7 @@ namespace FabStationExport
 
         public string GetValidFileName(string InputName)
         {
-            string resultName = InputName.ToString();
+            string resultName = InputName;
 
             string invalidChars = new string(System.IO.Path.GetInvalidFileNameChars());
 

@@ -50,10 +50,10 @@ namespace Orientation
         public AssemblyOrientation()
         {
             MainPartGuid = Guid.NewGuid();
-            MainIFCGuid = (GALNEREL.IFCGuidConverter.ConvertToIfcGuid(MainPartGuid)).value.ToString();
+            MainIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(MainPartGuid).value;
 
             AssemblyGuid = Guid.NewGuid();
-            AssemblyIFCGuid = (GALNEREL.IFCGuidConverter.ConvertToIfcGuid(AssemblyGuid)).value.ToString();
+            AssemblyIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(AssemblyGuid).value;
 
             OriginPoint = new Point(0, 0, 0);
             XVector = new Vector(1, 0, 0);
@@ -75,8 +75,8 @@ namespace Orientation
             MainPartGuid = PartGuid;
             AssemblyGuid = AssemGuid;
 
-            MainIFCGuid = (GALNEREL.IFCGuidConverter.ConvertToIfcGuid(MainPartGuid)).value.ToString();
-            AssemblyIFCGuid = (GALNEREL.IFCGuidConverter.ConvertToIfcGuid(AssemblyGuid)).value.ToString();
+            MainIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(MainPartGuid).value;
+            AssemblyIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(AssemblyGuid).value;
 
             OriginPoint = Origin;
             XVector = XDirection;

@@ -12,7 +12,6 @@ using Tekla.Structures.Drawing;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using Part = Tekla.Structures.Model.Part;
-using ModelObject = Tekla.Structures.Model.ModelObject;
 
 
 namespace FabStationExportBusiness.Services
@@ -66,19 +65,13 @@ namespace FabStationExportBusiness.Services
                 assemblyOrientation.MainPartGuid = TeklaPart.Identifier.GUID;
                 assemblyOrientation.AssemblyGuid = TeklaPart.GetAssembly().Identifier.GUID;
 
-                assemblyOrientation.MainIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(assemblyOrientation.MainPartGuid).value.ToString();
+                assemblyOrientation.MainIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(assemblyOrientation.MainPartGuid).value;
 
-                assemblyOrientation.AssemblyIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(assemblyOrientation.AssemblyGuid).value.ToString();
+                assemblyOrientation.AssemblyIFCGuid = GALNEREL.IFCGuidConverter.ConvertToIfcGuid(assemblyOrientation.AssemblyGuid).value;
                 assemblyOrientation.OriginPoint = new Orientation.Point(partCS.Origin.X, partCS.Origin.Y, partCS.Origin.Z);
-                assemblyOrientation.XVector = new Orientation.Vector(((Tekla.Structures.Geometry3d.Point)X).X, 
-                    ((Tekla.Structures.Geometry3d.Point)X).Y, 
-                    ((Tekla.Structures.Geometry3d.Point)X).Z);
-                assemblyOrientation.YVector = new Orientation.Vector(((Tekla.Structures.Geometry3d.Point)Y).X, 
-                    ((Tekla.Structures.Geometry3d.Point)Y).Y, 
-                    ((Tekla.Structures.Geometry3d.Point)Y).Z);
-                assemblyOrientation.ZVector = new Orientation.Vector(((Tekla.Structures.Geometry3d.Point)Z).X, 
-                    ((Tekla.Structures.Geometry3d.Point)Z).Y, 
-                    ((Tekla.Structures.Geometry3d.Point)Z).Z);
+                assemblyOrientation.XVector = new Orientation.Vector(X.X, X.Y, X.Z);
+                assemblyOrientation.YVector = new Orientation.Vector(Y.X, Y.Y, Y.Z);
+                assemblyOrientation.ZVector = new Orientation.Vector(Z.X, Z.Y, Z.Z);
 
             }
             catch (Exception e)
@@ -266,7 +259,7 @@ namespace FabStationExportBusiness.Services
 
                                 while (selectedObjs.MoveNext())
                                 {
-                                    var assemblyPart = ((ModelObject)selectedObjs.Current) as Part;
+                                    var assemblyPart = selectedObjs.Current as Part;
 
                                     if (assemblyPart != null)
                                     {
@@ -276,7 +269,7 @@ namespace FabStationExportBusiness.Services
                                             break;
 
                                         isMainPart = 0;
-                                        ((ModelObject)assemblyPart).GetReportProperty("MAIN_PART", ref isMainPart);
+                                        assemblyPart.GetReportProperty("MAIN_PART", ref isMainPart);
 
                                         if (isMainPart == 1)
                                         {
@@ -630,7 +623,7 @@ System.Windows.Forms.MessageBoxIcon.Question);
 
                                         while (selectedObjs.MoveNext())
                                         {
-                                            var assemblyPart = ((ModelObject)selectedObjs.Current) as Part;
+                                            var assemblyPart = selectedObjs.Current as Part;
 
                                             if (assemblyPart != null)
                                             {
@@ -878,19 +871,17 @@ System.Windows.Forms.MessageBoxIcon.Question);
                         string DPMArguments = string.Empty;
                         string printFile = string.Empty;
                         bool printSuccess = false;
-                        string path1 = path;
-                        string partpath1 = partpath;
                         string drawingNaming = "";
 
-                        if (path1.ToString() != "")
+                        if (path != "")
                         {
-                            var existingTempFilenames = Directory.GetFiles(path1)
+                            var existingTempFilenames = Directory.GetFiles(path)
                                 .Select(f => Path.GetFileName(f))
                                 .ToArray();
                         }
-                        if (partpath1.ToString() != "")
+                        if (partpath != "")
                         {
-                            var existingTempPartFilenames = Directory.GetFiles(partpath1)
+                            var existingTempPartFilenames = Directory.GetFiles(partpath)
                                 .Select(f => Path.GetFileName(f))
                                 .ToArray();
                         }
@@ -993,77 +984,77 @@ System.Windows.Forms.MessageBoxIcon.Question);
 
                             printFile = PrintDrawingName(drawing, drawingNaming, PDFFolder, PDFName, out outputFilename);
 
-                            if (Directory.Exists(path1) || Directory.Exists(partpath1))
+                            if (Directory.Exists(path) || Directory.Exists(partpath))
                             {
 
 
-                                if (Directory.Exists(path1))
+                                if (Directory.Exists(path))
                                 {
-                                    var existingTempFilenames = Directory.GetFiles(path1);
+                                    var existingTempFilenames = Directory.GetFiles(path);
 
 
                                     if ((isExportOnlyKISSFile) && (!isPrintPdf) && existingTempFilenames != null && existingTempFilenames.Length != 0)
                                     {
-                                        if (existingTempFilenames.Contains(path1 + "\\" + PDFName + ".pdf"))
+                                        if (existingTempFilenames.Contains(path + "\\" + PDFName + ".pdf"))
                                         {
                                             isExistFile = false;
                                             string destFileName = Path.Combine(PDFFolder, PDFName + ".pdf");
-                                            File.Copy(path1 + "\\" + PDFName + ".pdf", destFileName, true);
+                                            File.Copy(path + "\\" + PDFName + ".pdf", destFileName, true);
                                         }
 
-                                        else if (existingTempFilenames.Contains(path1 + "\\" + realPdfName + ".pdf"))
+                                        else if (existingTempFilenames.Contains(path + "\\" + realPdfName + ".pdf"))
                                         {
                                             isExistFile = false;
                                             string destFileName = Path.Combine(PDFFolder, realPdfName + ".pdf");
-                                            File.Copy(path1 + "\\" + realPdfName + ".pdf", destFileName, true);
+                                            File.Copy(path + "\\" + realPdfName + ".pdf", destFileName, true);
                                         }
 
-                                        else if (existingTempFilenames.Contains(path1 + "\\" + realExtraName + ".pdf"))
+                                        else if (existingTempFilenames.Contains(path + "\\" + realExtraName + ".pdf"))
                                         {
                                             isExistFile = false;
                                             string destFileName = Path.Combine(PDFFolder, realExtraName + ".pdf");
-                                            File.Copy(path1 + "\\" + realExtraName + ".pdf", destFileName, true);
+                                            File.Copy(path + "\\" + realExtraName + ".pdf", destFileName, true);
                                         }
 
-                                        else if (existingTempFilenames.Contains(path1 + "\\" + realPartName + ".pdf"))
+                                        else if (existingTempFilenames.Contains(path + "\\" + realPartName + ".pdf"))
                                         {
                                             isExistFile = false;
                                             string destFileName = Path.Combine(PDFFolder, realPartName + ".pdf");
-                                            File.Copy(path1 + "\\" + realPartName + ".pdf", destFileName, true);
+                                            File.Copy(path + "\\" + realPartName + ".pdf", destFileName, true);
                                         }
                                     }
                                 }
-                                if (Directory.Exists(partpath1))
+                                if (Directory.Exists(partpath))
                                 {
-                                    var existingTempPartFilenames = Directory.GetFiles(partpath1);
+                                    var existingTempPartFilenames = Directory.GetFiles(partpath);
                                     if ((isExportOnlyKISSFile) && (!isPrintPdf) && existingTempPartFilenames != null && existingTempPartFilenames.Length != 0)
                                     {
-                                        if (existingTempPartFilenames.Contains(partpath1 + "\\" + PDFName + ".pdf"))
+                                        if (existingTempPartFilenames.Contains(partpath + "\\" + PDFName + ".pdf"))
                                         {
                                             isExistFile = false;
                                             string destFileName = Path.Combine(PDFFolder, PDFName + ".pdf");
-                                            File.Copy(partpath1 + "\\" + PDFName + ".pdf", destFileName, true);
+                                            File.Copy(partpath + "\\" + PDFName + ".pdf", destFileName, true);
                                         }
 
-                                        else if (existingTempPartFilenames.Contains(partpath1 + "\\" + realPdfName + ".pdf"))
+                                        else if (existingTempPartFilenames.Contains(partpath + "\\" + realPdfName + ".pdf"))
                                         {
                                             isExistFile = false;
                                             string destFileName = Path.Combine(PDFFolder, realPdfName + ".pdf");
-                                            File.Copy(partpath1 + "\\" + realPdfName + ".pdf", destFileName, true);
+                                            File.Copy(partpath + "\\" + realPdfName + ".pdf", destFileName, true);
                                         }
 
-                                        else if (existingTempPartFilenames.Contains(partpath1 + "\\" + realExtraName + ".pdf"))
+                                        else if (existingTempPartFilenames.Contains(partpath + "\\" + realExtraName + ".pdf"))
                                         {
                                             isExistFile = false;
                                             string destFileName = Path.Combine(PDFFolder, realExtraName + ".pdf");
-                                            File.Copy(partpath1 + "\\" + realExtraName + ".pdf", destFileName, true);
+                                            File.Copy(partpath + "\\" + realExtraName + ".pdf", destFileName, true);
                                         }
 
-                                        else if (existingTempPartFilenames.Contains(partpath1 + "\\" + realPartName + ".pdf"))
+                                        else if (existingTempPartFilenames.Contains(partpath + "\\" + realPartName + ".pdf"))
                                         {
                                             isExistFile = false;
                                             string destFileName = Path.Combine(PDFFolder, realPartName + ".pdf");
-                                            File.Copy(partpath1 + "\\" + realPartName + ".pdf", destFileName, true);
+                                            File.Copy(partpath + "\\" + realPartName + ".pdf", destFileName, true);
                                         }
                                     }
                                 }
