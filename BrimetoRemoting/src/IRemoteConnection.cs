@@ -74,13 +74,13 @@ namespace Brimeto.Remoting
         /// Reads a format specifier from the remote end and based on the specifier, reads
         /// an instance of <paramref name="T"/>, which could be unmanaged data or a complex
         /// object in the form of a <see cref="IRemotingHandler"/> in cases where the
-        /// remote end is the server. When the <paramref name="p1"/> is <c>null</c>,
+        /// remote end is the server. When the <paramref name="overloadSelector"/> is <c>null</c>,
         /// the remote end is assumed to be a client.
         /// </summary>
         /// <typeparam name="T">Type of value.</typeparam>
         /// <param name="value">The returned value.</param>
-        /// <param name="p1">The channel.</param>
-        void DeserializeAny<T>(out T value, object p1 = null);
+        /// <param name="overloadSelector">The channel.</param>
+        void DeserializeAny<T>(out T value, object overloadSelector = null);
 
         /// <summary>
         /// Reads the specified <paramref name="exception"/> from the remote end. If the
